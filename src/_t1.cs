@@ -45,6 +45,7 @@ namespace ArchiveTools
         public long EstimatedSize { get; set; }
         public bool IsSolid { get; set; }
         public bool HasErrors { get; set; }
+        public bool EncryptedList { get; set; }
 
         /// <summary>
         /// The real compressed size is used when known, otherwise the estimate. Results are clamped
@@ -72,6 +73,8 @@ namespace ArchiveTools
         public string Password { get; set; }
         public bool DeleteSource { get; set; }
         public string Comment { get; set; }
+        public bool EncryptNames { get; set; }
+        public string VolumeSize { get; set; }
 
         public CompressOptions()
         {

@@ -630,8 +630,8 @@ namespace ArchiveTools
                     Format = cmbFormat.SelectedItem.ToString(),
                     CompressionLevel = levels[cmbLevel.SelectedIndex],
                     Password = txtPass.Text,
-                    DeleteSource = chkEncryptNames.Checked,
-                    Comment = splits[cmbSplit.SelectedIndex]
+                    EncryptNames = chkEncryptNames.Checked,
+                    VolumeSize = splits[cmbSplit.SelectedIndex]
                 };
                 DialogResult = DialogResult.OK;
                 Close();
