@@ -100,22 +100,36 @@ namespace ArchiveTools
             string destination = options.CreateSubfolder && !options.MergeIntoOne
                 ? Path.Combine(options.DestinationFolder, NativeArchiveCore.SanitizeArchiveStem(archivePath, false, true))
                 : options.DestinationFolder;
-            string overwrite = options.Overwrite == OverwriteMode.Skip ? "-aos" : "-aoa";
-            if (options.Overwrite == OverwriteMode.Prompt)
+            OperationResult listing = await ListAsync(archivePath, options.Password);
+            if (!listing.Success) return listing;
+            int existing = 0;
+            bool encrypted = false;
+            foreach (ArchiveEntry entry in listing.Entries)
             {
-                // The user is asked once, before anything is written, and only when files that
-                // the extraction would write are already there.
-                OperationResult listing = await ListAsync(archivePath, options.Password);
-                if (!listing.Success) return listing;
-                int existing = 0;
-                foreach (ArchiveEntry entry in listing.Entries)
+                if (!IsSelected(entry.Path, entries)) continue;
+                encrypted |= entry.IsEncrypted;
+                if (entry.IsDirectory || options.Overwrite != OverwriteMode.Prompt) continue;
+                try
                 {
-                    string target = entry.IsDirectory || !IsSelected(entry.Path, entries) ? null : NativeArchiveCore.ResolveSafeEntryPath(destination, entry.Path);
+                    string target = NativeArchiveCore.ResolveSafeEntryPath(destination, entry.Path);
                     if (target != null && File.Exists(target)) existing++;
                 }
-                if (existing > 0 && MessageBox.Show(existing + " file(s) already exist in " + destination + ".\nReplace them?", "WinVault", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                    overwrite = "-aos";
+                catch (UnauthorizedAccessException) { }
             }
+            // A wrong password is found by a test first, since 7-Zip leaves empty files behind
+            // when it extracts with one.
+            if (encrypted)
+            {
+                List<string> check = new List<string> { "t", "-p" + options.Password, "-bsp1", "-bso0", "--", archivePath };
+                if (entries != null) check.AddRange(entries);
+                RunOutput tested = await RunAsync(check, progress, token);
+                if (tested.ExitCode != 0 || tested.Cancelled) return Interpret(tested, "Extraction", null, null);
+            }
+            // The user is asked once, before anything is written, and only when files that the
+            // extraction would write are already there.
+            string overwrite = options.Overwrite == OverwriteMode.Skip ? "-aos" : "-aoa";
+            if (existing > 0 && MessageBox.Show(existing + " file(s) already exist in " + destination + ".\nReplace them?", "WinVault", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                overwrite = "-aos";
             List<string> args = new List<string> { "x", "-o" + destination, "-p" + options.Password, overwrite, "-y", "-bsp1", "-bso0" };
             foreach (string name in options.ExcludedNames) args.Add("-xr!" + name);
             args.Add("--");
