@@ -164,7 +164,11 @@ namespace ArchiveTools
 
         public async Task<OperationResult> DeleteAsync(string archivePath, IList<string> entries, string password, Action<int, string> progress, CancellationToken token)
         {
-            List<string> args = new List<string> { "d", "-p" + password, "-bsp1", "-bso0", "--", archivePath };
+            // An empty -p makes 7-Zip ask for a password when it updates an archive.
+            List<string> args = new List<string> { "d", "-bsp1", "-bso0" };
+            if (!string.IsNullOrEmpty(password)) args.Add("-p" + password);
+            args.Add("--");
+            args.Add(archivePath);
             args.AddRange(entries);
             RunOutput run = await RunAsync(args, progress, token);
             return Interpret(run, "Deleting", "Deleted " + entries.Count + " item(s) from " + Path.GetFileName(archivePath), archivePath);

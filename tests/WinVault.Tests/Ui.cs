@@ -50,7 +50,7 @@ namespace ArchiveTools.Tests
                 done.Set();
             });
             Assert.True(done.Wait(90000), "the program did not finish; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text)));
-            if (error != null) throw new Exception("the program threw", error);
+            if (error != null) throw new Exception("the program threw: " + error, error);
             Assert.True(queue.Count == 0, queue.Count + " step(s) never found their window");
             return result;
         }
@@ -63,9 +63,19 @@ namespace ArchiveTools.Tests
                 if (!(form is T)) return false;
                 List<TextBox> boxes = All<TextBox>(form).ToList();
                 for (int i = 0; i < texts.Length; i++) boxes[i].Text = texts[i];
-                All<Button>(form).First(b => b.Text == button).PerformClick();
+                Press(form, button);
                 return true;
             };
+        }
+
+        /// <summary>
+        /// Clicks the button once the timer's tick has returned, so that a window the click
+        /// opens is answered by the next step.
+        /// </summary>
+        private static void Press(Form form, string button)
+        {
+            Button target = All<Button>(form).First(b => b.Text == button);
+            form.BeginInvoke((Action)delegate { target.PerformClick(); });
         }
 
         /// <summary>Clicks a button of a message box, and keeps its text in the list given.</summary>
@@ -74,8 +84,10 @@ namespace ArchiveTools.Tests
             return delegate(Form form)
             {
                 if (!form.GetType().FullName.Contains("MessageBox")) return false;
-                if (seen != null) seen.Add(string.Join(" ", All<Label>(form).Select(l => l.Text)) + form.Text);
-                All<Button>(form).First(b => b.Text == button).PerformClick();
+                // Mono's message box keeps its text in fields, not in labels.
+                FieldInfo[] fields = form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
+                if (seen != null) seen.Add(string.Join(" ", fields.Select(f => f.GetValue(form) as string)) + " " + form.Text);
+                Press(form, button);
                 return true;
             };
         }
