@@ -127,7 +127,7 @@ namespace ArchiveTools.Tests
         }
 
         [Fact]
-        public void RecentFilesMenuReopensAnArchive()
+        public void OpenDialogAndRecentFilesMenuOpenArchives()
         {
             using (Scratch s = new Scratch())
             {
@@ -136,8 +136,10 @@ namespace ArchiveTools.Tests
                 string second = s.Archive("second.zip", string.Empty, "other.txt");
                 Ui.Run(() =>
                 {
-                    MainForm form = Open(second);
-                    AppSettings.AddRecentFile(first);
+                    MainForm form = Open(first);
+                    Ui.Click(form, "open");
+                    Ui.WaitFor(() => Rows(form).SequenceEqual(new[] { "other.txt" }));
+                    Assert.Equal(new[] { second, first }, AppSettings.RecentFiles.Take(2));
                     ToolStripMenuItem file = (ToolStripMenuItem)Ui.Field<MenuStrip>(form, "menu").Items[0];
                     file.ShowDropDown();
                     ToolStripMenuItem recent = Ui.Field<ToolStripMenuItem>(form, "mnuRecent");
@@ -146,7 +148,7 @@ namespace ArchiveTools.Tests
                     Ui.WaitFor(() => Rows(form).Contains("top.txt"));
                     form.Close();
                     return 0;
-                });
+                }, FileDialog(second));
             }
         }
 
