@@ -25,6 +25,19 @@ namespace ArchiveTools.Tests
         }
 
         [Fact]
+        public void StartOpensTheWindowEmptyOrListingTheGivenArchive()
+        {
+            using (Scratch s = new Scratch())
+            {
+                string zip = s.SampleZip();
+                string[] rows = null;
+                Assert.Equal(0, Main(new string[0], f => f is MainForm && Close(f)));
+                Assert.Equal(0, Main(new[] { zip }, f => f is MainForm && (rows = Ui.Field<VaultListView>(f, "list").Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.Text).ToArray()).Length > 0 && Close(f)));
+                Assert.Equal(new[] { "docs", "top.txt" }, rows);
+            }
+        }
+
+        [Fact]
         public void CompressVerbPutsTheArchiveBesideTheSources()
         {
             using (Scratch s = new Scratch())

@@ -44,6 +44,8 @@ namespace ArchiveTools.Tests
                     if (queue.Count > 0 && top != null && queue.Peek()(top)) queue.Dequeue();
                 };
                 timer.Start();
+                // Application.Run leaves the thread without the context that awaits resume on.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 try { result = body(); }
                 catch (Exception ex) { error = ex; }
                 timer.Dispose();
