@@ -120,9 +120,7 @@ namespace ArchiveTools
             // when it extracts with one.
             if (encrypted)
             {
-                List<string> check = new List<string> { "t", "-p" + options.Password, "-bsp1", "-bso0", "--", archivePath };
-                if (entries != null) check.AddRange(entries);
-                RunOutput tested = await RunAsync(check, progress, token);
+                RunOutput tested = await RunTest(archivePath, options.Password, entries, progress, token);
                 if (tested.ExitCode != 0 || tested.Cancelled) return Interpret(tested, "Extraction", null, null);
             }
             // The user is asked once, before anything is written, and only when files that the
@@ -141,8 +139,15 @@ namespace ArchiveTools
 
         public async Task<OperationResult> TestAsync(string archivePath, string password, Action<int, string> progress, CancellationToken token)
         {
-            RunOutput run = await RunAsync(new List<string> { "t", "-p" + password, "-bsp1", "-bso0", "--", archivePath }, progress, token);
+            RunOutput run = await RunTest(archivePath, password, null, progress, token);
             return Interpret(run, "The test", "Everything is OK: " + Path.GetFileName(archivePath), null);
+        }
+
+        private Task<RunOutput> RunTest(string archivePath, string password, IList<string> entries, Action<int, string> progress, CancellationToken token)
+        {
+            List<string> args = new List<string> { "t", "-p" + password, "-bsp1", "-bso0", "--", archivePath };
+            if (entries != null) args.AddRange(entries);
+            return RunAsync(args, progress, token);
         }
 
         public async Task<OperationResult> CreateAsync(List<string> sources, CompressOptions options, Action<int, string> progress, CancellationToken token)
