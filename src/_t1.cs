@@ -642,9 +642,9 @@ namespace ArchiveTools
             }
 
             stopPipe.Cancel();
-            // The listener gets a short grace period. collected is returned whether or not it has
-            // finished.
-            try { listenTask.Wait(150); } catch {}
+            // The listener finishes reading a connection already open, then stops, so collected
+            // holds every path sent and no longer changes once returned.
+            try { listenTask.Wait(); } catch {}
             stopPipe.Dispose();
             return collected;
             } finally 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -380,6 +381,12 @@ namespace ArchiveTools.Tests
         public void IntegrateAddsAndRemovesTheShellEntries()
         {
             bool added = false, removed = false;
+            List<string> notes = new List<string>();
+            Func<string, Func<Form, bool>> press = button => form =>
+            {
+                if (form is ExplorerIntegrationDialog) notes.Add(Ui.All<Label>(form).ElementAt(1).Text);
+                return Ui.Answer<ExplorerIntegrationDialog>(button)(form);
+            };
             Ui.Run(() =>
             {
                 MainForm form = new MainForm(null);
@@ -391,10 +398,14 @@ namespace ArchiveTools.Tests
                 form.Close();
                 return 0;
             },
-                Ui.Answer<ExplorerIntegrationDialog>("Add to Explorer right-click"), Ui.Message("OK"),
-                Ui.Answer<ExplorerIntegrationDialog>("Remove from Explorer right-click"), Ui.Message("OK"));
+                press("Add to Explorer right-click"), Ui.Message("OK"),
+                press("Remove from Explorer right-click"), Ui.Message("OK"));
             Assert.True(added);
             Assert.True(removed);
+            // The note tells the rights the program runs with, whether or not it is registered.
+            bool admin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+            Assert.Equal(2, notes.Count);
+            Assert.All(notes, n => Assert.Contains(admin ? "(Running as administrator" : "(Not running as administrator", n));
         }
 
         [Fact]
