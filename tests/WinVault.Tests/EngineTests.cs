@@ -136,7 +136,7 @@ namespace ArchiveTools.Tests
         }
 
         [Fact]
-        public void BuilderEncryptNamesBoxBecomesHeaderEncryptionAndDeletesNoSource()
+        public void BuilderEncryptNamesAndSplitBoxesSetTheirOwnOptionsAndDeleteNoSource()
         {
             using (Scratch s = new Scratch())
             {
@@ -147,12 +147,16 @@ namespace ArchiveTools.Tests
                     {
                         form.Show();
                         Ui.All<ComboBox>(form).First().SelectedIndex = 1;
+                        Ui.All<ComboBox>(form).ElementAt(2).SelectedIndex = 1;
                         Ui.All<TextBox>(form).Last().Text = "pw";
                         Ui.All<CheckBox>(form).Single().Checked = true;
                         Ui.All<Button>(form).First(b => b.Text == "[179]").PerformClick();
                         return form.Options;
                     }
                 });
+                // The split box sets the volume size, not the comment.
+                Assert.Equal(StringTable.GetString(183), options.VolumeSize);
+                Assert.Equal(string.Empty, options.Comment);
                 OperationResult made = engine.CreateAsync(new List<string> { source }, options, null, CancellationToken.None).GetAwaiter().GetResult();
                 Assert.True(made.Success, made.Details);
                 Assert.True(engine.ListAsync(options.OutputPath, string.Empty).GetAwaiter().GetResult().HasWarnings);
