@@ -56,8 +56,8 @@ namespace ArchiveTools
             {
                 lblOverall = new Label { Text = string.Format(StringTable.GetString(247), archivePaths.Count), Location = new Point(20, 102), Size = new Size(450, 20), ForeColor = p.Muted };
                 Controls.Add(lblOverall);
-                // Each archive owns 100 units of the overall bar, matching the cidx*100 + pct
-                // offset in the progress callback.
+                // Each archive owns 100 units of the overall bar, matching the
+                // currentIndex*100 + pct offset in the progress callback.
                 barOverall = new ProgressBar { Location = new Point(20, 126), Size = new Size(450, 16), Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = archivePaths.Count * 100 };
                 Controls.Add(barOverall);
                 y = 160;
@@ -76,49 +76,49 @@ namespace ArchiveTools
 
             Shown += async delegate
             {
-                // fd keeps the output path of the last successful archive and is only used to open
-                // the folder after a single-archive run in the mode from string 240.
-                int succeeded = 0; List<string> errors = new List<string>(); string fd = StringTable.GetString(27);
+                // lastOutputPath keeps the output path of the last successful archive and is only
+                // used to open the folder after a single-archive run in the mode from string 240.
+                int succeeded = 0; List<string> errors = new List<string>(); string lastOutputPath = StringTable.GetString(27);
                 for (int idx = 0; idx != archivePaths.Count; idx++)
                 {
                     // Cancellation is only checked between archives here; an archive already
                     // running stops through the token.
                     if (cts.IsCancellationRequested) break;
-                    // cidx is a per-iteration copy, so each progress callback keeps the index of
-                    // its own archive.
-                    string ar = archivePaths[idx]; string fn = Path.GetFileName(ar); int cidx = idx;
+                    // currentIndex is a per-iteration copy, so each progress callback keeps the index
+                    // of its own archive.
+                    string archive = archivePaths[idx]; string fileName = Path.GetFileName(archive); int currentIndex = idx;
                     barCurrent.Value = 0; if (multi) lblOverall.Text = string.Format(StringTable.GetString(248), idx + 1, archivePaths.Count);
                     // An empty fixed destination means extracting next to the archive.
                     // GetDirectoryName returns null for a root path, and the current directory is
                     // used then.
-                    string dd = string.IsNullOrEmpty(fixedDestination) ? (Path.GetDirectoryName(ar) ?? Environment.CurrentDirectory) : fixedDestination;
+                    string destination = string.IsNullOrEmpty(fixedDestination) ? (Path.GetDirectoryName(archive) ?? Environment.CurrentDirectory) : fixedDestination;
                     // When the base name still ends with the suffix from string 249, a second
                     // extension is removed as well.
-                    string bn = Path.GetFileNameWithoutExtension(ar); if (bn.EndsWith(StringTable.GetString(249), StringComparison.OrdinalIgnoreCase)) bn = Path.GetFileNameWithoutExtension(bn);
-                    lblCurrent.Text = mode == StringTable.GetString(250) ? string.Format(StringTable.GetString(251), idx+1, archivePaths.Count, fn, bn) : string.Format(StringTable.GetString(252), idx+1, archivePaths.Count, fn);
-                    Action<int,string> pr = delegate(int pct,string msg)
+                    string baseName = Path.GetFileNameWithoutExtension(archive); if (baseName.EndsWith(StringTable.GetString(249), StringComparison.OrdinalIgnoreCase)) baseName = Path.GetFileNameWithoutExtension(baseName);
+                    lblCurrent.Text = mode == StringTable.GetString(250) ? string.Format(StringTable.GetString(251), idx+1, archivePaths.Count, fileName, baseName) : string.Format(StringTable.GetString(252), idx+1, archivePaths.Count, fileName);
+                    Action<int,string> progress = delegate(int pct,string msg)
                     {
                         // Late callbacks after the form is closed must not call BeginInvoke on a
                         // disposed handle.
                         if (IsDisposed) return;
                         // Progress arrives off the UI thread, so updates are marshalled with
                         // BeginInvoke. Values outside 0..100 are dropped because ProgressBar.Value
-                        // throws on them. Overall progress is cidx*100 + pct: with 3 archives
-                        // (Maximum 300), the second at 40% gives 140.
-                        BeginInvoke((Action)delegate{ if(pct>=0&&pct<=100) { barCurrent.Value=pct; if(multi&&barOverall!=null){ int ov=Math.Min(barOverall.Maximum, cidx*100 + pct); barOverall.Value=ov; } } });
+                        // throws on them. Overall progress is currentIndex*100 + pct: with 3
+                        // archives (Maximum 300), the second at 40% gives 140.
+                        BeginInvoke((Action)delegate{ if(pct>=0&&pct<=100) { barCurrent.Value=pct; if(multi&&barOverall!=null){ barOverall.Value=Math.Min(barOverall.Maximum, currentIndex*100 + pct); } } });
                     };
                     string pwd = StringTable.GetString(27);
                     while(true) {
                     // Test mode runs its whole attempt on this line; every path ends in continue
                     // or break, so the extract call below is never reached when testing.
-                    if (mode == StringTable.GetString(242)) { OperationResult rr = await engine.TestAsync(ar, pwd, pr, cts.Token); if (rr.HasWarnings) { using(PasswordPromptForm pd=new PasswordPromptForm(StringTable.GetString(253), StringTable.GetString(254)+fn+StringTable.GetString(255), p)){ pd.StartPosition=FormStartPosition.CenterParent; if(pd.ShowDialog(this)==DialogResult.OK) { pwd=pd.EnteredPassword; continue; } errors.Add(fn+StringTable.GetString(256)); break; } } if(!rr.Cancelled){ if(rr.Success){ succeeded++; fd = rr.OutputPath; } else errors.Add(fn+StringTable.GetString(257)+rr.Message); } break; }
-                    var opts = new ExtractOptions { DestinationFolder = dd, CreateSubfolder = mode==StringTable.GetString(240), MergeIntoOne = mode==StringTable.GetString(250), AutoClose = false, Overwrite = OverwriteMode.Prompt, Password = pwd }; OperationResult res = await engine.ExtractAsync(ar, opts, null, pr, cts.Token);
+                    if (mode == StringTable.GetString(242)) { OperationResult testResult = await engine.TestAsync(archive, pwd, progress, cts.Token); if (testResult.HasWarnings) { using(PasswordPromptForm prompt=new PasswordPromptForm(StringTable.GetString(253), StringTable.GetString(254)+fileName+StringTable.GetString(255), p)){ prompt.StartPosition=FormStartPosition.CenterParent; if(prompt.ShowDialog(this)==DialogResult.OK) { pwd=prompt.EnteredPassword; continue; } errors.Add(fileName+StringTable.GetString(256)); break; } } if(!testResult.Cancelled){ if(testResult.Success){ succeeded++; lastOutputPath = testResult.OutputPath; } else errors.Add(fileName+StringTable.GetString(257)+testResult.Message); } break; }
+                    var opts = new ExtractOptions { DestinationFolder = destination, CreateSubfolder = mode==StringTable.GetString(240), MergeIntoOne = mode==StringTable.GetString(250), AutoClose = false, Overwrite = OverwriteMode.Prompt, Password = pwd }; OperationResult result = await engine.ExtractAsync(archive, opts, null, progress, cts.Token);
                     // A result with warnings is taken as a password request. OK stores the new
                     // password and continue reruns the same archive, since idx only advances when
                     // the inner loop breaks. Dismissing the prompt records an error and moves to
                     // the next archive.
-                    if (res.HasWarnings) { using(PasswordPromptForm pd=new PasswordPromptForm(StringTable.GetString(253), StringTable.GetString(254)+fn+StringTable.GetString(255), p)){ pd.StartPosition=FormStartPosition.CenterParent; if(pd.ShowDialog(this)==DialogResult.OK) { pwd=pd.EnteredPassword; continue; } errors.Add(fn+StringTable.GetString(256)); break; } }
-                    if(!res.Cancelled){ if(res.Success){ succeeded++; fd = res.OutputPath; } else errors.Add(fn+StringTable.GetString(257)+res.Message); }
+                    if (result.HasWarnings) { using(PasswordPromptForm prompt=new PasswordPromptForm(StringTable.GetString(253), StringTable.GetString(254)+fileName+StringTable.GetString(255), p)){ prompt.StartPosition=FormStartPosition.CenterParent; if(prompt.ShowDialog(this)==DialogResult.OK) { pwd=prompt.EnteredPassword; continue; } errors.Add(fileName+StringTable.GetString(256)); break; } }
+                    if(!result.Cancelled){ if(result.Success){ succeeded++; lastOutputPath = result.OutputPath; } else errors.Add(fileName+StringTable.GetString(257)+result.Message); }
                     break; }
                 }
                 // A cancelled run closes with Cancel and shows no summary, even if some archives
@@ -127,7 +127,7 @@ namespace ArchiveTools
                 barCurrent.Value=100; if(multi&&barOverall!=null) barOverall.Value=barOverall.Maximum;
                 if (errors.Count > 0) { MessageBox.Show(this, string.Format(StringTable.GetString(258), succeeded, errors.Count, string.Join(StringTable.GetString(28), errors.ToArray())), StringTable.GetString(259), MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 else if (mode == StringTable.GetString(242)) { MessageBox.Show(this, string.Format(StringTable.GetString(260), succeeded), StringTable.GetString(261), MessageBoxButtons.OK, MessageBoxIcon.Information); }
-                else { lblCurrent.Text = string.Format(StringTable.GetString(262), succeeded); if(!multi && mode == StringTable.GetString(240) && !string.IsNullOrEmpty(fd) && Directory.Exists(fd)) { try { System.Diagnostics.Process.Start(StringTable.GetString(237), StringTable.GetString(126) + fd + StringTable.GetString(126)); } catch {} } await Task.Delay(350); }
+                else { lblCurrent.Text = string.Format(StringTable.GetString(262), succeeded); if(!multi && mode == StringTable.GetString(240) && !string.IsNullOrEmpty(lastOutputPath) && Directory.Exists(lastOutputPath)) { try { System.Diagnostics.Process.Start(StringTable.GetString(237), StringTable.GetString(126) + lastOutputPath + StringTable.GetString(126)); } catch {} } await Task.Delay(350); }
                 // OK only when nothing failed; any error gives Abort, even if other archives
                 // succeeded.
                 DialogResult = errors.Count == 0 ? DialogResult.OK : DialogResult.Abort; Close();
