@@ -49,20 +49,20 @@ namespace ArchiveTools {
             break;
           case "view":
             using (Pen pen = new Pen(Color.FromArgb(137, 180, 250), Math.Max(2f, s * 0.08f))) {
-            using (SolidBrush whiteish = new SolidBrush(Color.FromArgb(116, 199, 236)))
-            using (SolidBrush dark = new SolidBrush(Color.FromArgb(24, 24, 37))) {
+            using (SolidBrush iris = new SolidBrush(Color.FromArgb(116, 199, 236)))
+            using (SolidBrush pupil = new SolidBrush(Color.FromArgb(24, 24, 37))) {
               // The upper and lower curves share their end points at m and s − m, which closes the
               // eye outline.
               GraphicsPath pathEye = new GraphicsPath();
               pathEye.AddBezier(m, s * 0.5f, s * 0.32f, s * 0.16f, s * 0.68f, s * 0.16f, s - m, s * 0.5f);
               pathEye.AddBezier(s - m, s * 0.5f, s * 0.68f, s * 0.84f, s * 0.32f, s * 0.84f, m, s * 0.5f);
               g.DrawPath(pen, pathEye);
-              float r = s * 0.17f; g.FillEllipse(whiteish, s * 0.5f - r, s * 0.5f - r, r * 2f, r * 2f);
+              float r = s * 0.17f; g.FillEllipse(iris, s * 0.5f - r, s * 0.5f - r, r * 2f, r * 2f);
               // The pupil is filled after the iris so that it lands on top.
-              float r2 = s * 0.08f; g.FillEllipse(dark, s * 0.5f - r2, s * 0.5f - r2, r2 * 2f, r2 * 2f);
+              float r2 = s * 0.08f; g.FillEllipse(pupil, s * 0.5f - r2, s * 0.5f - r2, r2 * 2f, r2 * 2f);
               pathEye.Dispose();
             }
-}
+            }
             break;
           case "delete":
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(235, 77, 75)))
