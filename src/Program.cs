@@ -59,7 +59,7 @@ namespace ArchiveTools
                 // A zero or negative original size returns 0 and avoids dividing by zero.
                 if (OriginalSize <= 0) return 0;
                 long packed = CompressedSize > 0 ? CompressedSize : EstimatedSize;
-                double savings = (1.0 - ((double)packed / (double)OriginalSize)) * 100.0;
+                double savings = (1.0 - ((double)packed / OriginalSize)) * 100.0;
                 return savings < 0 ? 0 : savings;
             }
         }
@@ -239,7 +239,6 @@ namespace ArchiveTools
             // Negative sizes get fixed text instead of a number.
             if (bytes < 0) return StringTable.GetString(518);
             string[] units = new string[]
-
             { StringTable.GetString(519), StringTable.GetString(520), StringTable.GetString(521), StringTable.GetString(522), StringTable.GetString(523) };
             double value = bytes;
             int unit = 0;
@@ -293,7 +292,7 @@ namespace ArchiveTools
                 case ".exe": case ".msi": case ".bat": case ".cmd":
                     return StringTable.GetString(538);
                 case ".dll": case ".sys":
-                    return(StringTable.GetString(539));
+                    return StringTable.GetString(539);
                 case ".zip": case ".rar": case ".7z": case ".tar": case ".gz": case ".iso":
                     return ext.Substring(1).ToUpperInvariant() + StringTable.GetString(540);
                 default:
@@ -693,7 +692,7 @@ namespace ArchiveTools
 
         private static int RunSingleExtract(SevenZipRunner engine, string archivePath, ExtractOptions opt, string title, ThemePalette palette)
         {
-            Func<Action<int, string>, System.Threading.CancellationToken, Task<OperationResult>> work = delegate(Action<int, string> prog, System.Threading.CancellationToken ct)
+            Func<Action<int, string>, CancellationToken, Task<OperationResult>> work = delegate(Action<int, string> prog, CancellationToken ct)
             {
                 return engine.ExtractAsync(archivePath, opt, null, prog, ct);
             };
@@ -739,7 +738,7 @@ namespace ArchiveTools
             while (File.Exists(outputPath)) { outputPath = Path.Combine(folder, string.Format(StringTable.GetString(563), baseName, counter, format)); counter++; }
             CompressOptions opt = new CompressOptions { OutputPath = outputPath, Format = format, CompressionLevel = level };
             string title = sources.Count == 1 ? StringTable.GetString(564) + Path.GetFileName(outputPath) : string.Format(StringTable.GetString(565), sources.Count, Path.GetFileName(outputPath));
-            using (ProgressDialog progress = new ProgressDialog(title, (Action<int, string> prog, System.Threading.CancellationToken ct) => engine.CreateAsync(sources, opt, prog, ct), false, palette))
+            using (ProgressDialog progress = new ProgressDialog(title, (Action<int, string> prog, CancellationToken ct) => engine.CreateAsync(sources, opt, prog, ct), false, palette))
             {
                 return progress.ShowDialog() == DialogResult.OK ? 0 : 1;
             }
